@@ -14,7 +14,7 @@ namespace EvtaTec.Transcription
     /// </summary>
     public static class WhisperModelProvider
     {
-        private const string BaseUrl = "https://download.example/transcribe/";
+        private static readonly string BaseUrl = Environment.GetEnvironmentVariable("EVTATEC_MODEL_BASE_URL") ?? "https://download.example/transcribe/";
 
         // Throttle progress: the read loop runs per ~64 KB chunk and a busy
         // window must not get a UI update for each one.
