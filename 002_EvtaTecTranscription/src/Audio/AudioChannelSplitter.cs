@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using NAudio.Wave;
 using NAudio.Wave.SampleProviders;
@@ -38,7 +39,7 @@ namespace EvtaTec.Transcription.Audio
 
                 var channelCount = source.WaveFormat.Channels;
                 var maxFrames = maxSeconds > 0 ? maxSeconds.Value * (long)SampleRate : long.MaxValue;
-                var expectedFrames = (int)System.Math.Min(reader.SampleCount * SampleRate / reader.WaveFormat.SampleRate, maxFrames);
+                var expectedFrames = (int)Math.Min(reader.SampleCount * SampleRate / reader.WaveFormat.SampleRate, maxFrames);
                 var channels = new List<float>[channelCount];
                 for (int c = 0; c < channelCount; c++)
                     channels[c] = new List<float>(expectedFrames + SampleRate);
