@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using NAudio.Wave;
 using NAudio.Wave.SampleProviders;
@@ -39,10 +38,9 @@ namespace EvtaTec.Transcription.Audio
 
                 var channelCount = source.WaveFormat.Channels;
                 var maxFrames = maxSeconds > 0 ? maxSeconds.Value * (long)SampleRate : long.MaxValue;
-                var expectedFrames = (int)Math.Min(reader.SampleCount * SampleRate / reader.WaveFormat.SampleRate, maxFrames);
                 var channels = new List<float>[channelCount];
                 for (int c = 0; c < channelCount; c++)
-                    channels[c] = new List<float>(expectedFrames + SampleRate);
+                    channels[c] = new List<float>();
 
                 var buffer = new float[channelCount * SampleRate];
                 long frames = 0;
