@@ -352,9 +352,9 @@ namespace EvtaTec.RecorderPlayer.Views
             finally
             {
                 // Refreshes in every outcome so the downloaded state and button reflect the result
-                // without saving settings.
+                // without saving settings, keeping the model selected meanwhile.
                 _initializing = true;
-                RefreshModels(model.Id);
+                RefreshModels((ModelCombo.SelectedItem as ModelItem)?.Id ?? _settings.Model);
                 _initializing = false;
             }
         }
