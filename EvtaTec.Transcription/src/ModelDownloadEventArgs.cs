@@ -1,4 +1,5 @@
 using System;
+using Whisper.net.Ggml;
 
 namespace EvtaTec.Transcription
 {
@@ -16,7 +17,7 @@ namespace EvtaTec.Transcription
     /// </summary>
     public sealed class ModelDownloadEventArgs : EventArgs
     {
-        public GgmlModelType ModelType { get; internal set; }
+        public GgmlType ModelType { get; internal set; }
         public string ModelFileName { get; internal set; }
         public string ModelPath { get; internal set; }
         public DownloadOrigin Origin { get; internal set; }

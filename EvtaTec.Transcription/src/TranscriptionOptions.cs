@@ -1,11 +1,12 @@
 using System;
 using System.IO;
+using Whisper.net.Ggml;
 
 namespace EvtaTec.Transcription
 {
     public sealed class TranscriptionOptions
     {
-        public GgmlModelType ModelType { get; set; } = GgmlModelType.Base;
+        public GgmlType ModelType { get; set; } = GgmlType.Base;
 
         /// <summary>
         /// A model file to load; null fetches ModelType on demand into ModelDirectory.

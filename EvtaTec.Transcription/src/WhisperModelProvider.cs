@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
+using Whisper.net.Ggml;
 
 namespace EvtaTec.Transcription
 {
@@ -45,7 +46,7 @@ namespace EvtaTec.Transcription
         //   { totalBytes           } the Content-Length, null when unknown
         private sealed class InFlight
         {
-            public GgmlModelType Type;
+            public GgmlType Type;
             public string Path;
             public DownloadOrigin Origin;
             /// <summary>
@@ -77,16 +78,16 @@ namespace EvtaTec.Transcription
         /// Unknown values map to the base file, so every type yields some file name and the path
         /// key is never empty.
         /// </summary>
-        public static string GetModelFileName(GgmlModelType type)
+        public static string GetModelFileName(GgmlType type)
         {
             switch (type)
             {
-                case GgmlModelType.Tiny: return "ggml-tiny.bin";
-                case GgmlModelType.Base: return "ggml-base.bin";
-                case GgmlModelType.Small: return "ggml-small.bin";
-                case GgmlModelType.Medium: return "ggml-medium.bin";
-                case GgmlModelType.LargeV3: return "ggml-large-v3.bin";
-                case GgmlModelType.LargeV3Turbo: return "ggml-large-v3-turbo.bin";
+                case GgmlType.Tiny: return "ggml-tiny.bin";
+                case GgmlType.Base: return "ggml-base.bin";
+                case GgmlType.Small: return "ggml-small.bin";
+                case GgmlType.Medium: return "ggml-medium.bin";
+                case GgmlType.LargeV3: return "ggml-large-v3.bin";
+                case GgmlType.LargeV3Turbo: return "ggml-large-v3-turbo.bin";
                 // Safe fallback.
                 default: return "ggml-base.bin";
             }
@@ -96,7 +97,7 @@ namespace EvtaTec.Transcription
         /// Where a model lives in the given directory. GetFullPath normalises
         /// the separators, so the in-flight lookup always sees one key per file.
         /// </summary>
-        public static string GetModelPath(GgmlModelType type, string directory)
+        public static string GetModelPath(GgmlType type, string directory)
         {
             return Path.GetFullPath(Path.Combine(directory, GetModelFileName(type)));
         }
@@ -104,7 +105,7 @@ namespace EvtaTec.Transcription
         /// <summary>
         /// Whether a download of this model is running right now.
         /// </summary>
-        public static bool IsDownloading(GgmlModelType type, string directory)
+        public static bool IsDownloading(GgmlType type, string directory)
         {
             return GetInFlight(type, directory) != null;
         }
@@ -116,7 +117,7 @@ namespace EvtaTec.Transcription
         /// Returns the task only while a download is actually running; otherwise
         /// null. This never starts a download itself.
         /// </summary>
-        public static Task<string> GetInFlight(GgmlModelType type, string directory)
+        public static Task<string> GetInFlight(GgmlType type, string directory)
         {
             var path = GetModelPath(type, directory);
             // Only the lookup is locked; the task returned may finish at any moment after this.
@@ -128,7 +129,7 @@ namespace EvtaTec.Transcription
         /// Where a download has got to — zeros and null if nothing is in
         /// flight.
         /// </summary>
-        public static bool TryGetProgress(GgmlModelType type, string directory, out long bytesRead, out long? totalBytes)
+        public static bool TryGetProgress(GgmlType type, string directory, out long bytesRead, out long? totalBytes)
         {
             var path = GetModelPath(type, directory);
             lock (WhisperModelProvider.Gate)
@@ -162,7 +163,7 @@ namespace EvtaTec.Transcription
         /// produced the file.
         /// </remarks>
         public static Task<string> EnsureModelAsync(
-            GgmlModelType type,
+            GgmlType type,
             string directory,
             Action<string> log = null,
             CancellationToken cancellationToken = default,
@@ -174,7 +175,7 @@ namespace EvtaTec.Transcription
         // baseUrl/handler are seams for the tests — production calls never
         // set them.
         internal static async Task<string> EnsureModelCoreAsync(
-            GgmlModelType type,
+            GgmlType type,
             string directory,
             Action<string> log,
             CancellationToken cancellationToken,

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using Whisper.net.Ggml;
 
 namespace EvtaTec.Transcription
 {
@@ -13,7 +14,7 @@ namespace EvtaTec.Transcription
 
         public sealed class ModelInfo
         {
-            public GgmlModelType Type { get; internal set; }
+            public GgmlType Type { get; internal set; }
             public string Id { get; internal set; }
             public string FileName { get; internal set; }
             public int ApproxMegabytes { get; internal set; }
@@ -60,23 +61,23 @@ namespace EvtaTec.Transcription
         {
             new ModelInfo
             {
-                Type = GgmlModelType.Base, Id = "base", FileName = "ggml-base.bin",
+                Type = GgmlType.Base, Id = "base", FileName = "ggml-base.bin",
                 ApproxMegabytes = 142, ApproxRamMegabytes = 500, Description = "good speed/accuracy balance"
             },
             new ModelInfo
             {
-                Type = GgmlModelType.Small, Id = "small", FileName = "ggml-small.bin",
+                Type = GgmlType.Small, Id = "small", FileName = "ggml-small.bin",
                 ApproxMegabytes = 466, ApproxRamMegabytes = 1200, Description = "noticeably better, still CPU-friendly"
             },
             new ModelInfo
             {
-                Type = GgmlModelType.LargeV3Turbo, Id = "large-v3-turbo",
+                Type = GgmlType.LargeV3Turbo, Id = "large-v3-turbo",
                 FileName = "ggml-large-v3-turbo.bin", ApproxMegabytes = 1600, ApproxRamMegabytes = 3500,
                 Description = "best accuracy, still fast on CPU", Needs64BitProcess = true
             }
         };
 
-        public static ModelInfo Get(GgmlModelType type)
+        public static ModelInfo Get(GgmlType type)
         {
             foreach (var m in All)
                 if (m.Type == type)
@@ -96,7 +97,7 @@ namespace EvtaTec.Transcription
             return false;
         }
 
-        public static bool TryParse(string id, out GgmlModelType type)
+        public static bool TryParse(string id, out GgmlType type)
         {
             foreach (var m in All)
                 if (string.Equals(m.Id, id, StringComparison.OrdinalIgnoreCase))
@@ -106,11 +107,11 @@ namespace EvtaTec.Transcription
                 }
             // On failure the out value is Base, the same default IdOf and GetModelFileName fall
             // back to.
-            type = GgmlModelType.Base;
+            type = GgmlType.Base;
             return false;
         }
 
-        public static string IdOf(GgmlModelType type)
+        public static string IdOf(GgmlType type)
         {
             foreach (var m in All)
                 if (m.Type == type)

@@ -6,6 +6,7 @@ using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
+using Whisper.net.Ggml;
 
 namespace EvtaTec.Transcription.Tests
 {
@@ -46,14 +47,14 @@ namespace EvtaTec.Transcription.Tests
         private static Task<string> Ensure(string dir, ModelServer server, CancellationToken cancellationToken = default)
         {
             return WhisperModelProvider.EnsureModelCoreAsync(
-                GgmlModelType.Base, dir, null, cancellationToken, DownloadOrigin.OnDemand, BaseUrl, server);
+                GgmlType.Base, dir, null, cancellationToken, DownloadOrigin.OnDemand, BaseUrl, server);
         }
 
         [Fact]
         public async Task DownloadIsSharedByCallersAndOutlivesACancelledWait()
         {
             var dir = TestFiles.TempDir();
-            var expected = WhisperModelProvider.GetModelPath(GgmlModelType.Base, dir);
+            var expected = WhisperModelProvider.GetModelPath(GgmlType.Base, dir);
             var release = new TaskCompletionSource<bool>();
             var server = new ModelServer(async () =>
             {
@@ -79,8 +80,8 @@ namespace EvtaTec.Transcription.Tests
                 {
                     var first = Ensure(dir, server, cancel.Token);
                     var second = Ensure(dir, server);
-                    Assert.True(WhisperModelProvider.IsDownloading(GgmlModelType.Base, dir));
-                    Assert.True(WhisperModelProvider.TryGetProgress(GgmlModelType.Base, dir, out _, out _));
+                    Assert.True(WhisperModelProvider.IsDownloading(GgmlType.Base, dir));
+                    Assert.True(WhisperModelProvider.TryGetProgress(GgmlType.Base, dir, out _, out _));
 
                     cancel.Cancel();
                     await Assert.ThrowsAnyAsync<OperationCanceledException>(() => first);
@@ -99,7 +100,7 @@ namespace EvtaTec.Transcription.Tests
             Assert.Equal(1, server.Requests);
             Assert.Equal(OverOneMegabyte, new FileInfo(expected).Length);
             Assert.False(File.Exists(expected + ".download"));
-            Assert.False(WhisperModelProvider.IsDownloading(GgmlModelType.Base, dir));
+            Assert.False(WhisperModelProvider.IsDownloading(GgmlType.Base, dir));
             Assert.Equal("started", events[0]);
             Assert.Contains("progress", events);
             Assert.Equal("completed", events[events.Count - 1]);
@@ -112,10 +113,10 @@ namespace EvtaTec.Transcription.Tests
         {
             var shortDir = TestFiles.TempDir();
             await Assert.ThrowsAsync<IOException>(() => Ensure(shortDir, new ModelServer(() => Body(OverOneMegabyte, OverOneMegabyte * 2L))));
-            Assert.False(File.Exists(WhisperModelProvider.GetModelPath(GgmlModelType.Base, shortDir)));
+            Assert.False(File.Exists(WhisperModelProvider.GetModelPath(GgmlType.Base, shortDir)));
 
             var dir = TestFiles.TempDir();
-            var path = WhisperModelProvider.GetModelPath(GgmlModelType.Base, dir);
+            var path = WhisperModelProvider.GetModelPath(GgmlType.Base, dir);
             var failures = new List<ModelDownloadEventArgs>();
             EventHandler<ModelDownloadEventArgs> failed = (_, e) =>
             {

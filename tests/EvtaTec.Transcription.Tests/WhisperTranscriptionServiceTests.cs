@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Threading.Tasks;
 using Xunit;
+using Whisper.net.Ggml;
 
 namespace EvtaTec.Transcription.Tests
 {
@@ -55,7 +56,7 @@ namespace EvtaTec.Transcription.Tests
             try
             {
                 using (var service = new WhisperTranscriptionService(
-                    new TranscriptionOptions { ModelType = GgmlModelType.LargeV3Turbo, ModelDirectory = modelDir }))
+                    new TranscriptionOptions { ModelType = GgmlType.LargeV3Turbo, ModelDirectory = modelDir }))
                 {
                     var ex = await Assert.ThrowsAsync<ModelNotSupportedException>(
                         () => service.TranscribeAsync("call.wav", null, null));
