@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Whisper.net;
 using EvtaTec.Transcription.Audio;
@@ -25,7 +26,7 @@ namespace EvtaTec.Transcription
         private WhisperFactory _factory;
         private bool _disposed;
 
-        private readonly System.Threading.SemaphoreSlim _initLock = new System.Threading.SemaphoreSlim(1, 1);
+        private readonly SemaphoreSlim _initLock = new SemaphoreSlim(1, 1);
 
         public WhisperTranscriptionService(TranscriptionOptions options = null, Action<string> log = null)
         {
@@ -34,12 +35,12 @@ namespace EvtaTec.Transcription
             _log = log ?? (_ => { });
         }
 
-        public async System.Threading.Tasks.Task<TranscriptResult> TranscribeAsync(
+        public async Task<TranscriptResult> TranscribeAsync(
             string audioPath,
             string meLabel,
             string contactLabel,
             IProgress<int> progress = null,
-            System.Threading.CancellationToken cancellationToken = default,
+            CancellationToken cancellationToken = default,
             int? maxAudioSeconds = null)
         {
             if (_disposed)
@@ -69,7 +70,7 @@ namespace EvtaTec.Transcription
 
             // Whisper input is 16 kHz here, so samples / 16000 gives seconds: 960000 samples log
             // as 60 s.
-            _log($"Audio decoded: {(audio.IsStereo ? "stereo" : "mono")}, {audio.Channels[0].Length / 16000.0:0} s.");
+            _log($"Audio decoded: {(audio.IsStereo ? "stereo" : "mono")}, {audio.Channels[0].Length / (double)AudioChannelSplitter.SampleRate:0} s.");
 
             var segments = new List<TranscriptSegment>();
 
@@ -117,7 +118,7 @@ namespace EvtaTec.Transcription
             if (samples == null || !maxSeconds.HasValue || maxSeconds.Value <= 0)
                 return samples ?? Array.Empty<float>();
             // Long multiply so a large limit can't overflow int: 60 s gives 960000 samples.
-            var cap = maxSeconds.Value * 16000L;
+            var cap = maxSeconds.Value * (long)AudioChannelSplitter.SampleRate;
             if (samples.Length <= cap)
                 return samples;
             var clipped = new float[cap];
@@ -151,7 +152,7 @@ namespace EvtaTec.Transcription
             };
         }
 
-        private async System.Threading.Tasks.Task<List<TranscriptSegment>> TranscribeChannelAsync(float[] samples, string speaker, Action<int> reportProgress, System.Threading.CancellationToken cancellationToken)
+        private async Task<List<TranscriptSegment>> TranscribeChannelAsync(float[] samples, string speaker, Action<int> reportProgress, CancellationToken cancellationToken)
         {
             var result = new List<TranscriptSegment>();
             if (samples == null || samples.Length == 0)
@@ -168,10 +169,8 @@ namespace EvtaTec.Transcription
                 ? _factory.CreateBuilder().WithLanguageDetection()
                 : _factory.CreateBuilder().WithLanguage(language);
             // 0 leaves the thread count to Whisper's own default.
-            {
-                if (_options.ThreadCount > 0)
-                    builder = builder.WithThreads(_options.ThreadCount);
-            }
+            if (_options.ThreadCount > 0)
+                builder = builder.WithThreads(_options.ThreadCount);
             if (_options.Translate)
                 builder = builder.WithTranslate();
             if (reportProgress != null)
@@ -207,7 +206,7 @@ namespace EvtaTec.Transcription
             return result;
         }
 
-        private async System.Threading.Tasks.Task EnsureFactoryAsync(System.Threading.CancellationToken cancellationToken)
+        private async Task EnsureFactoryAsync(CancellationToken cancellationToken)
         {
             // Checked without the lock first; the second check below decides under the semaphore.
             if (_factory != null)
