@@ -121,7 +121,7 @@ namespace EvtaTec.Transcription
         {
             var path = GetModelPath(type, directory);
             // Only the lookup is locked; the task returned may finish at any moment after this.
-            lock (WhisperModelProvider.Gate)
+            lock (Gate)
                 return Downloads.TryGetValue(path, out var f) ? f.Task : null;
         }
 
@@ -132,7 +132,7 @@ namespace EvtaTec.Transcription
         public static bool TryGetProgress(GgmlType type, string directory, out long bytesRead, out long? totalBytes)
         {
             var path = GetModelPath(type, directory);
-            lock (WhisperModelProvider.Gate)
+            lock (Gate)
             {
                 if (Downloads.TryGetValue(path, out var f))
                 {
@@ -191,7 +191,7 @@ namespace EvtaTec.Transcription
                 return path;
 
             Task<string> task;
-            lock (WhisperModelProvider.Gate)
+            lock (Gate)
             {
                 if (Downloads.TryGetValue(path, out var existing))
                 {
@@ -356,7 +356,7 @@ namespace EvtaTec.Transcription
 
         private static void Finish(InFlight f)
         {
-            lock (WhisperModelProvider.Gate)
+            lock (Gate)
             {
                 // Removes only this download's own entry, so a newer download of the same path
                 // started afterwards is left in place.
