@@ -1,6 +1,7 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Threading;
 using EvtaTec.RecorderPlayer.ViewModels;
 
 namespace EvtaTec.RecorderPlayer.Views
@@ -44,7 +45,7 @@ namespace EvtaTec.RecorderPlayer.Views
                 {
                     box.Focus();
                     box.SelectAll();
-                }), System.Windows.Threading.DispatcherPriority.Input);
+                }), DispatcherPriority.Input);
             }
         }
 
@@ -65,7 +66,7 @@ namespace EvtaTec.RecorderPlayer.Views
             {
                 box.Focus();
                 box.SelectAll();
-            }), System.Windows.Threading.DispatcherPriority.Input);
+            }), DispatcherPriority.Input);
         }
 
         private void SettingsLink_Click(object sender, RoutedEventArgs e)

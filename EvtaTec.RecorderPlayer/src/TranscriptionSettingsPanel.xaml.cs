@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using EvtaTec.Transcription;
@@ -328,7 +329,7 @@ namespace EvtaTec.RecorderPlayer.Views
             {
                 // Run off the UI thread; status callbacks are marshalled back, and no cancellation
                 // is offered.
-                await System.Threading.Tasks.Task.Run(() => WhisperModelProvider.EnsureModelAsync(
+                await Task.Run(() => WhisperModelProvider.EnsureModelAsync(
                     model.Info.Type,
                     _modelDirectory,
                     status => Dispatcher.BeginInvoke(new Action(() => StatusText.Text = status)),
